@@ -43,7 +43,8 @@ static void fix(Window h, int fixedSize, int w, int ht)
 int EnumWindows(EnumWindowsProc cb, long l)
 {
     Window root, parent, *children; unsigned int n, i;
-    if (!XQueryTree(display(), DefaultRootWindow(d), &root, &parent, &children, &n)) return 0;
+    Display *x = display();
+    if (!XQueryTree(x, DefaultRootWindow(x), &root, &parent, &children, &n)) return 0;
     for (i = 0; i < n && cb(children[i], l); i++) ;
     if (children) XFree(children);
     return 1;
