@@ -19,15 +19,15 @@ internal static class TonenSkinLauncher
     private static extern int SetWindowLong32(IntPtr h, int i, int v);
     [DllImport("user32.dll", SetLastError = true, EntryPoint = "SetWindowLongPtr")]
     private static extern IntPtr SetWindowLongPtr64(IntPtr h, int i, IntPtr v);
-    [DllImport("user32.dll", SetLastError = true, EntryPoint = "SetWindowPos")]
+    [DllImport("user32.dll", SetLastError = true)]
     private static extern bool SetWindowPos(IntPtr h, IntPtr after, int x, int y, int cx, int cy, uint flags);
-    [DllImport("user32.dll", EntryPoint = "GetSystemMenu")]
+    [DllImport("user32.dll")]
     private static extern IntPtr GetSystemMenu(IntPtr h, bool revert);
-    [DllImport("user32.dll", EntryPoint = "EnableMenuItem")]
+    [DllImport("user32.dll")]
     private static extern bool EnableMenuItem(IntPtr menu, uint item, uint enable);
-    [DllImport("user32.dll", EntryPoint = "EnumWindows")]
+    [DllImport("user32.dll")]
     private static extern bool EnumWindows(EnumWindowsProc cb, IntPtr l);
-    [DllImport("user32.dll", CharSet = CharSet.Auto, EntryPoint = "GetWindowText")]
+    [DllImport("user32.dll", CharSet = CharSet.Auto)]
     private static extern int GetWindowText(IntPtr h, StringBuilder s, int n);
     private const int GWL_STYLE = -16;
     private const long WS_THICKFRAME = 262144L;
