@@ -30,9 +30,9 @@ internal static class TonenSkinLauncher
     [DllImport("user32.dll", CharSet = CharSet.Auto)]
     private static extern int GetWindowText(IntPtr h, StringBuilder s, int n);
     private const int GWL_STYLE = -16;
-    private const long WS_THICKFRAME = 262144L;
-    private const long WS_MAXIMIZEBOX = 65536L;
-    private const uint SWP_NOMOVE = 2u, SWP_NOZORDER = 4u, SWP_FRAMECHANGED = 32u;
+    private const long WS_THICKFRAME = 0x00040000L;
+    private const long WS_MAXIMIZEBOX = 0x00010000L;
+    private const uint SWP_NOMOVE = 0x0002, SWP_NOZORDER = 0x0004, SWP_FRAMECHANGED = 0x0020;
     [STAThread]
     static void Main(string[] args)
     {
